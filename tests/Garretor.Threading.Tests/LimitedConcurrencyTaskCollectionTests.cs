@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Garretor.Threading.Tests
+{
+    public class LimitedConcurrencyTaskCollectionTests
+    {
+        [Fact]
+        public async Task Action_RunsWithinLimit()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(2);
+            using var gate = new ManualResetEventSlim();
+            var done = 0;
+            var tasks = Enumerable.Range(0, 5).Select(_ => collection.AddTask(() => { gate.Wait(); Interlocked.Increment(ref done); })).ToArray();
+            Assert.Equal(2, collection.ConcurrentCount);
+            Assert.Equal(3, collection.WaitingCount);
+            gate.Set();
+            await Task.WhenAll(tasks);
+            Assert.Equal(5, done);
+        }
+
+        [Fact]
+        public async Task Function_ReturnsResultOrException()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(2);
+            Assert.Equal(new[] { 0, 2, 4, 6 }, await Task.WhenAll(Enumerable.Range(0, 4).Select(i => collection.AddTask(() => i * 2))));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => collection.AddTask<int>(() => throw new InvalidOperationException()));
+        }
+
+        [Fact]
+        public async Task UnstartedTask_RunsAndStartedOrNullIsRefused()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(1);
+            var ran = false;
+            await collection.AddTask(new Task(() => ran = true));
+            Assert.True(ran);
+            await Assert.ThrowsAsync<Exception>(() => collection.AddTask(Task.CompletedTask));
+            await Assert.ThrowsAsync<ArgumentNullException>(() => collection.AddTask((Task)null));
+        }
+
+        [Fact]
+        public void Limit_NegativeIsRefused()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(1);
+            Assert.Throws<ArgumentOutOfRangeException>(() => collection.SetMaximumConcurrentCount(-1));
+        }
+
+        [Fact]
+        public async Task Pause_KeepsSlotBusyAfterEachItem()
+        {
+            Assert.True(await Gap(new LimitedConcurrencyTaskCollection(1, 200), null) >= 190);
+            Assert.True(await Gap(new LimitedConcurrencyTaskCollection(1), 200) >= 190);
+        }
+
+        /// <summary>
+        /// 上一个结束到下一个开始的毫秒数
+        /// </summary>
+        private static async Task<long> Gap(LimitedConcurrencyTaskCollection collection, int? timeSpanCD)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            long end = 0, start = 0;
+            var first = collection.AddTask(() => { end = stopwatch.ElapsedMilliseconds; }, default, timeSpanCD);
+            var second = collection.AddTask(() => { start = stopwatch.ElapsedMilliseconds; });
+            await Task.WhenAll(first, second);
+            return start - end;
+        }
+    }
+}
