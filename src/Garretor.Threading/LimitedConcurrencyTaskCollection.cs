@@ -101,7 +101,11 @@ namespace System.Threading.Tasks
                     {
                         dynamic task = t.task;
                         Task todo = task.Result;
+                        return todo;
                     }
+                    return t2;
+                }, TaskContinuationOptions.ExecuteSynchronously).Unwrap().ContinueWith(t4 =>
+                {
                     if (t.timeSpanCD.HasValue)
                     {
                         Thread.Sleep(t.timeSpanCD.Value);

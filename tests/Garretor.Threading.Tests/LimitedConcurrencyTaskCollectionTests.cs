@@ -32,6 +32,27 @@ namespace Garretor.Threading.Tests
         }
 
         [Fact]
+        public async Task AsyncFunction_HoldsSlotUntilItsTaskEnds()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(2);
+            var gate = new TaskCompletionSource();
+            var started = 0;
+            var tasks = Enumerable.Range(0, 4).Select(i => collection.AddTask<Task<int>>(async () =>
+            {
+                Interlocked.Increment(ref started);
+                await gate.Task;
+                return i < 3 ? i : throw new InvalidOperationException();
+            })).ToArray();
+            Assert.True(SpinWait.SpinUntil(() => started >= 2, 5000));
+            Assert.False(SpinWait.SpinUntil(() => started > 2, 200));
+            Assert.Equal(2, collection.ConcurrentCount);
+            Assert.Equal(2, collection.WaitingCount);
+            gate.SetResult();
+            Assert.Equal(new[] { 0, 1, 2 }, await Task.WhenAll(tasks.Take(3).Select(async t => await await t)));
+            await Assert.ThrowsAsync<InvalidOperationException>(async () => await await tasks[3]);
+        }
+
+        [Fact]
         public async Task UnstartedTask_RunsAndStartedOrNullIsRefused()
         {
             var collection = new LimitedConcurrencyTaskCollection(1);
