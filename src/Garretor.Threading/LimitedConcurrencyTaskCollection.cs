@@ -35,7 +35,7 @@ namespace System.Threading.Tasks
         /// <exception cref="Exception"></exception>
         public async Task AddTask(Action action, CancellationToken cancellationToken = default, int? timeSpanCD = null)
         {
-            var task = new Task(action);
+            var task = new Task(action, cancellationToken);
             this.AddTask(task, false, cancellationToken, timeSpanCD);
             await task.ConfigureAwait(false);
         }
@@ -92,7 +92,9 @@ namespace System.Threading.Tasks
                 }
             }
 
-            if (this._tasks.TryDequeue(out var t))
+            (Task task, bool isReturnTask, int? timeSpanCD) t;
+            while (this._tasks.TryDequeue(out t) && t.task.IsCanceled) { } // 跳过已取消的 Task
+            if (t.task != null)
             {
                 t.task.Start();
                 t.task.ContinueWith(t2 =>

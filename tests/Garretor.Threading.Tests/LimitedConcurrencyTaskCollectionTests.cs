@@ -64,6 +64,26 @@ namespace Garretor.Threading.Tests
         }
 
         [Fact]
+        public async Task Cancellation_EndsWaitingItemsAndTheRestStillRun()
+        {
+            var collection = new LimitedConcurrencyTaskCollection(1);
+            using var gate = new ManualResetEventSlim();
+            using var source = new CancellationTokenSource();
+            var ran = false;
+            _ = collection.AddTask(() => gate.Wait());
+            var function = collection.AddTask(() => ran = true, source.Token);
+            var action = collection.AddTask(() => { ran = true; }, source.Token);
+            var last = collection.AddTask(() => 3);
+            source.Cancel();
+            gate.Set();
+            await Assert.ThrowsAsync<TaskCanceledException>(() => function);
+            await Assert.ThrowsAsync<TaskCanceledException>(() => action.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(3, await last.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.False(ran);
+            Assert.True(SpinWait.SpinUntil(() => collection.ConcurrentCount == 0, 10000));
+        }
+
+        [Fact]
         public void Limit_NegativeIsRefused()
         {
             var collection = new LimitedConcurrencyTaskCollection(1);
