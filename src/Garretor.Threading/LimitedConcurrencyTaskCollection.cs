@@ -23,7 +23,10 @@ namespace System.Threading.Tasks
         {
             Check.RangeMin(nameof(maximumConcurrentCount), maximumConcurrentCount, 0);
             this.MaximumConcurrentCount = maximumConcurrentCount;
-            Run();
+            while (this.ConcurrentCount < this.MaximumConcurrentCount && this.WaitingCount > 0)
+            {
+                Run();
+            }
         }
         /// <summary>
         /// 添加无返回值的 Task

@@ -84,10 +84,17 @@ namespace Garretor.Threading.Tests
         }
 
         [Fact]
-        public void Limit_NegativeIsRefused()
+        public async Task Limit_RaisingStartsWaitingItemsAndNegativeIsRefused()
         {
             var collection = new LimitedConcurrencyTaskCollection(1);
             Assert.Throws<ArgumentOutOfRangeException>(() => collection.SetMaximumConcurrentCount(-1));
+            using var gate = new ManualResetEventSlim();
+            var tasks = Enumerable.Range(0, 6).Select(_ => collection.AddTask(() => gate.Wait())).ToArray();
+            collection.SetMaximumConcurrentCount(4);
+            Assert.Equal(4, collection.ConcurrentCount);
+            Assert.Equal(2, collection.WaitingCount);
+            gate.Set();
+            await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]
