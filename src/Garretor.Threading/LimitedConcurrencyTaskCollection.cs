@@ -134,6 +134,7 @@ namespace System.Threading.Tasks
                 {
                     this.ConcurrentCount--;
                 }
+                if (this.WaitingCount > 0) this.Run(); // 占位期间新加入的 Task 未能执行, 再次执行
             }
         }
     }
