@@ -99,7 +99,7 @@ namespace System.Threading.Tasks
             while (this._tasks.TryDequeue(out t) && t.task.IsCanceled) { } // 跳过已取消的 Task
             if (t.task != null)
             {
-                t.task.Start();
+                try { t.task.Start(); } catch (InvalidOperationException) { } // 出队后才取消的 Task 不能启动, 由后续的 ContinueWith 释放
                 t.task.ContinueWith(t2 =>
                 {
                     if (t.isReturnTask)
